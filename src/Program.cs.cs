@@ -7,6 +7,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
@@ -45,6 +46,14 @@ namespace ClientMonitor.Updater
 
             logger.Write("업데이터 실행 시작");
             logger.Write("대상 폴더: " + baseDir);
+
+            string currentExe = GetCurrentProcessPath();
+            if (!options.WorkerMode && ShouldRunFromTemp(baseDir, currentExe) && TryLaunchTempWorker(options, baseDir, currentExe))
+            {
+                logger.Write("임시 폴더의 업데이터 사본으로 작업을 넘기고 종료합니다.");
+                return 0;
+            }
+
             logger.Write("확인 창 표시를 시도합니다.");
 
             if (!UpdateProgressUi.ConfirmStart(baseDir, boardKey))
@@ -1047,10 +1056,8 @@ namespace ClientMonitor.Updater
         {
             try
             {
-                using (Process current = Process.GetCurrentProcess())
-                {
-                    return current.MainModule == null ? null : current.MainModule.FileName;
-                }
+                Assembly entryAssembly = Assembly.GetEntryAssembly();
+                return entryAssembly == null ? null : entryAssembly.Location;
             }
             catch
             {
