@@ -200,8 +200,6 @@ namespace ClientMonitor.Updater
                 _detailLabel.SetBounds(12, 88, 576, 22);
                 _detailLabel.AutoEllipsis = true;
                 _progressBar.SetBounds(12, 116, 520, 22);
-                _progressBar.Minimum = 0;
-                _progressBar.Maximum = 100;
                 _percentLabel.SetBounds(540, 118, 48, 22);
                 _percentLabel.TextAlign = ContentAlignment.MiddleRight;
                 _logBox.SetBounds(12, 148, 576, 260);
