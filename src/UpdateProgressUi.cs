@@ -231,14 +231,8 @@ namespace ClientMonitor.Updater
 
             public void ShowResult(string title, string message, bool failed)
             {
-                _titleLabel.Text = title;
-                _detailLabel.Text = message;
+                SetStatus(title, message, failed ? _progressBar.Value : 100);
                 _detailLabel.ForeColor = failed ? Color.Firebrick : Color.DarkGreen;
-                if (!failed)
-                {
-                    _progressBar.Value = 100;
-                    _percentLabel.Text = "100%";
-                }
             }
         }
     }
