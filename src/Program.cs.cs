@@ -732,7 +732,14 @@ namespace ClientMonitor.Updater
                         continue;
                     }
 
-                    TryDeleteTargetFile(Path.Combine(baseDir, deleteRelative), logger);
+                    string deleteTarget = Path.GetFullPath(Path.Combine(baseDir, deleteRelative));
+                    if (!deleteTarget.StartsWith(AppendDirectorySeparator(Path.GetFullPath(baseDir)), StringComparison.OrdinalIgnoreCase))
+                    {
+                        logger.Write("대상 폴더 밖의 파일 삭제 요청은 건너뜁니다: " + deleteRelative);
+                        continue;
+                    }
+
+                    TryDeleteTargetFile(deleteTarget, logger);
                 }
             }
 

@@ -96,9 +96,10 @@ namespace ClientMonitor.Updater.Tests
             AddPackage("clientmonitor-build", "builds/v2", "Client_Monitor.exe", "client v2");
             AddPackage("clientmonitor-build", "builds/v3", "Client_Monitor.exe", "client v3", "full-only.txt", "full");
             AddPackage("clientmonitor-build", "patches/v1__v2", "Client_Monitor.exe", "client v2", "first.txt", "patch 1");
-            AddPackage("clientmonitor-build", "patches/v2__v3", "Client_Monitor.exe", "client v3", "patch.manifest.json", "{\"DeleteFiles\":[\"obsolete.txt\"]}");
+            AddPackage("clientmonitor-build", "patches/v2__v3", "Client_Monitor.exe", "client v3", "patch.manifest.json", "{\"DeleteFiles\":[\"obsolete.txt\",\"../outside.txt\"]}");
             WriteClientFile("Client_Monitor.exe", "client v1");
             WriteClientFile("obsolete.txt", "old");
+            File.WriteAllText(Path.Combine(_root, "outside.txt"), "not the client's");
             WriteClientFile("update.state.json", "{\"LastAppliedVersion\":\"v1\"}");
 
             Assert.True(RunUpdate("--update-base", _baseUrl));
@@ -106,6 +107,7 @@ namespace ClientMonitor.Updater.Tests
             Assert.Equal("client v3", ReadClientFile("Client_Monitor.exe"));
             Assert.Equal("patch 1", ReadClientFile("first.txt"));
             Assert.False(File.Exists(Path.Combine(_clientDir, "obsolete.txt")));
+            Assert.True(File.Exists(Path.Combine(_root, "outside.txt")), "a manifest entry outside the client folder was deleted");
             Assert.False(File.Exists(Path.Combine(_clientDir, "full-only.txt")));
             Assert.False(File.Exists(Path.Combine(_clientDir, "patch.manifest.json")));
             Assert.Contains("\"LastAppliedVersion\":\"v3\",\"PendingVersion\":null", ReadClientFile("update.state.json"));
