@@ -8,7 +8,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -458,9 +457,7 @@ namespace ClientMonitor.Updater
                             return null;
                         }
 
-                        long totalBytes = response.Content.Headers.ContentLength != null
-                            ? response.Content.Headers.ContentLength.GetValueOrDefault()
-                            : build.FileSize;
+                        long totalBytes = response.Content.Headers.ContentLength ?? build.FileSize;
 
                         using (Stream responseStream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
                         using (FileStream fileStream = new FileStream(zipPath, FileMode.Create, FileAccess.Write, FileShare.None))
@@ -638,13 +635,12 @@ namespace ClientMonitor.Updater
             if (updaterSelfReplaceScheduled)
             {
                 UpdateProgressUi.SetStatus("업데이터 교체 예약", "현재 실행 중인 update.exe는 종료 후 교체됩니다.", 99);
-                string updaterSourceDir = scheduledPayloadDir;
-                if (string.IsNullOrWhiteSpace(updaterSourceDir))
+                if (string.IsNullOrWhiteSpace(scheduledPayloadDir))
                 {
                     throw new IOException("실행 중인 update.exe 교체 예약 대상이 없습니다.");
                 }
 
-                if (!ScheduleDeferredUpdaterReplace(updaterSourceDir, stagingRoot, baseDir, logger))
+                if (!ScheduleDeferredUpdaterReplace(scheduledPayloadDir, stagingRoot, baseDir, logger))
                 {
                     throw new IOException("실행 중인 update.exe 교체 예약에 실패했습니다.");
                 }
@@ -1113,14 +1109,12 @@ namespace ClientMonitor.Updater
                     return;
                 }
 
-                const int retryCount = TempCleanupAttempts;
-                const int waitSeconds = TempCleanupDelaySeconds;
                 string batchArgs =
                     "/c " +
                     string.Format(CultureInfo.InvariantCulture, "for /l %i in (1,1,{0}) do (rmdir /s /q \"{1}\" && exit /b 0 || ping 127.0.0.1 -n {2} > nul)",
-                        retryCount.ToString(CultureInfo.InvariantCulture),
+                        TempCleanupAttempts,
                         tempDir,
-                        waitSeconds.ToString(CultureInfo.InvariantCulture));
+                        TempCleanupDelaySeconds);
 
                 ProcessStartInfo psi = new ProcessStartInfo
                 {
