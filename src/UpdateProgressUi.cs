@@ -21,7 +21,7 @@ namespace ClientMonitor.Updater
 
         public static void ConfigureDiagnostics(string baseDir)
         {
-            _diagnosticsPath = Path.Combine(Path.Combine(baseDir, "logs"), "updater-ui.log");
+            _diagnosticsPath = Path.Combine(baseDir, "logs", "updater-ui.log");
 
             try
             {
